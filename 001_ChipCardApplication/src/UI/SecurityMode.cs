@@ -1,0 +1,18 @@
+namespace ChipCardApplication.UI
+{
+	/// <summary>
+	/// RemSig authentification options
+	/// </summary>
+	public enum SecurityMode
+	{
+		/// <summary>
+		/// OpenId Connect
+		/// </summary>
+		Oidc,
+
+		/// <summary>
+		/// Token must be provided
+		/// </summary>
+		Token,
+	}
+}
