@@ -27,7 +27,7 @@ namespace ChipCardApplication.Functionality.Authentication
 		{
 			var clientOptions = new OidcClientOptions
 			{
-				Authority = "https://auth.signing.example",
+				Authority = AppSettings.OidcAuthority,
 				ClientId = "YOUR_CLIENT_ID",
 				RedirectUri = "http://localhost:49841/",
 				Scope = "openid profile email",
@@ -246,7 +246,7 @@ namespace ChipCardApplication.Functionality.Authentication
 			response.ContentLength64 = buffer.Length;
 			var responseOutput = response.OutputStream;
 
-			await responseOutput.WriteAsync(buffer);
+			await responseOutput.WriteAsync(buffer, 0, buffer.Length);
 			responseOutput.Close();
 		}
 	}

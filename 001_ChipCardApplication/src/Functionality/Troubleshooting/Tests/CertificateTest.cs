@@ -76,7 +76,7 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            var foundCert = store.Certificates.Where(x => x.IssuerName.Name.Contains(certToFind.Issuer) && x.SerialNumber.Equals(certToFind.SerialNumber)).FirstOrDefault();
+            var foundCert = store.Certificates.Cast<X509Certificate2>().Where(x => x.IssuerName.Name.Contains(certToFind.Issuer) && x.SerialNumber.Equals(certToFind.SerialNumber)).FirstOrDefault();
             if (foundCert == null)
             {
                 _logger.Error("No certificate was found for the issuer name of  [" + certToFind.Issuer + "]");

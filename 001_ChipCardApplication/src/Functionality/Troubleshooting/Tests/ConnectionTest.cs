@@ -38,7 +38,7 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
                 };
                 request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
-                var response = client.Send(request);
+                var response = client.SendAsync(request).Result;
 
                 HasIssues = response.StatusCode != HttpStatusCode.OK;
                 ErrorMessage = HasIssues ? LocalizationController.RemsigInacessible : "";

@@ -110,7 +110,7 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
         {
             // cert.len bytes are copied from the native pointer, so len must match the allocated
             // buffer.
-            byte[] bytes = new byte[cert.len];
+            byte[] bytes = new byte[(int)cert.len];
             Marshal.Copy(cert.value, bytes, 0, bytes.Length);
             return new X509Certificate2(bytes);
         }

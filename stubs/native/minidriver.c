@@ -1,0 +1,2 @@
+/* Stand-in for the card's minidriver: a plain library that can be loaded and freed. */
+int minidriver_version(void) { return 1; }
