@@ -154,9 +154,7 @@ namespace ChipCardApplication.Functionality.Authentication
 
 			LoginResult.AccessToken = result.AccessToken;
 			LoginResult.RefreshToken = result.RefreshToken;
-			// Expiration is set in UTC here, while line 123 subtracts local time, so later waits
-			// are shifted by the UTC offset.
-			LoginResult.AccessTokenExpiration = DateTime.UtcNow.AddSeconds(result.ExpiresIn);
+			LoginResult.AccessTokenExpiration = DateTime.Now.AddSeconds(result.ExpiresIn);
 			StoreRefreshTokenInCredManager();
 			_logger.Debug("Successfuly refreshed token");
 			// Not awaited: each success schedules the next refresh, and a failure ends the loop.
@@ -228,7 +226,7 @@ namespace ChipCardApplication.Functionality.Authentication
 			browser.StartInfo = new ProcessStartInfo
 			{
 				UseShellExecute = true,
-				FileName = url
+				FileName = "xdg-open", Arguments = url
 			};
 
 			browser.Start();

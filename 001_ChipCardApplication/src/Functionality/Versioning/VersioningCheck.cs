@@ -56,7 +56,7 @@ namespace ChipCardApplication.Functionality.Versioning
             ProcessStartInfo processStartInfo = new ProcessStartInfo
             {
                 UseShellExecute = true,
-                FileName = AppSettings.RemSigDownloadUrl
+                FileName = "xdg-open", Arguments = AppSettings.RemSigDownloadUrl
             };
             Process.Start(processStartInfo);
         }
