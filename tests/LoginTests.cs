@@ -22,7 +22,11 @@ namespace ChipCardApplication.Tests
 		[Fact]
 		public void LoginSignsInThroughTheBrowserThenFromTheStoredToken()
 		{
-			Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".credentials"), true);
+			var store = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".credentials");
+			if (Directory.Exists(store))
+			{
+				Directory.Delete(store, true);
+			}
 			Assert.Null(StoredToken());
 
 			var output = StandIns.Program("login");

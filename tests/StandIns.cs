@@ -15,7 +15,7 @@ namespace ChipCardApplication.Tests
 	{
 		public const string Person = "person1";
 
-		private static string Root => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+		public static string Root => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
 
 		public static string State => Path.Combine(Root, "stubs/.state");
 

@@ -32,13 +32,10 @@ namespace ChipCardApplication.Tests
 			registryTest.RunTest();
 			Assert.Equal(LocalizationController.RemsigMissing, registryTest.ErrorMessage);
 
-			// Types the identifier into the input box once it shows.
-			var answer = Task.Run(() => StandIns.Run("bash", "-c \"exec 2> /dev/null; for i in $(seq 300); do w=$(xdotool search --name '^RemSig$' | head -1); " +
-				"[ -n \\\"$w\\\" ] && break; sleep 0.2; done; sleep 1; xdotool windowactivate --sync $w; " +
-				$"xdotool type --window $w {StandIns.Person}; xdotool key --window $w Return\""));
+			var answer = Task.Run(() => StandIns.Run("bash", $"{StandIns.Root}/tests/answer-input-box {StandIns.Person}"));
 			var output = StandIns.Program("repair");
-			answer.Wait();
 
+			Assert.Equal("answered\n", answer.Result);
 			Assert.Contains("1. Registry Test successful", output);
 			Assert.Contains("3. RemSig API Test successful", output);
 		}
@@ -75,6 +72,7 @@ namespace ChipCardApplication.Tests
 			finally
 			{
 				Registry.SetValue(AppSettings.MiniDriverRegistry, AppSettings.MiniDriverRegistryValue, driverFile);
+				StandIns.Flush(Registry.LocalMachine, AppSettings.MiniDriverRegistry.Substring("HKEY_LOCAL_MACHINE\\".Length));
 			}
 
 			Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenSC Project\OpenSC", true).DeleteValue("MiniDriverDebug");
