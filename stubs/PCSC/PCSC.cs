@@ -8,14 +8,11 @@ namespace PCSC
 {
 	public enum SCardScope
 	{
-		User = 0,
-		Terminal = 1,
 		System = 2,
 	}
 
 	public enum SCardShareMode
 	{
-		Exclusive = 1,
 		Shared = 2,
 		Direct = 3,
 	}
@@ -46,10 +43,7 @@ namespace PCSC
 	{
 		public PCSCException(SCardError error) : base($"PC/SC error 0x{(int)error:X8}")
 		{
-			SCardError = error;
 		}
-
-		public SCardError SCardError { get; }
 	}
 
 	internal static class Native
