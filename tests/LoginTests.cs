@@ -38,6 +38,11 @@ namespace ChipCardApplication.Tests
 			output = StandIns.Program("login");
 			Assert.Equal("johndoe\n", output);
 			Assert.NotEqual(token, StoredToken());
+
+			// A stored token that the sign-in service refuses falls back to the browser.
+			CredentialManager.StoreCredential(Store, "johndoe", "refused-token");
+			Assert.EndsWith("johndoe\n", StandIns.Program("login"));
+			Assert.NotEqual("refused-token", StoredToken());
 		}
 
 		[Fact]
@@ -63,24 +68,39 @@ namespace ChipCardApplication.Tests
 		[Fact]
 		public void LoginRefreshesTheStoredTokenInTheBackground()
 		{
-			CredentialManager.StoreCredential(Store, "johndoe", "stored-token");
-			StandIns.Stop("oidc");
-			StandIns.Start("oidc", new Dictionary<string, string> { ["OIDC_TOKEN_LIFETIME"] = "2" });
+			// Three hours ahead of UTC, where an expiry taken in UTC is hours past.
+			Environment.SetEnvironmentVariable("TZ", "Etc/GMT-3");
+			TimeZoneInfo.ClearCachedData();
 			try
 			{
-				var handler = new OidcHandler();
-				Assert.True(handler.Login().Result);
+				var handler = LoginWithTokensOfTwoSeconds("");
 				var token = StoredToken();
-				Assert.NotEqual("stored-token", token);
-
-				Thread.Sleep(3000);
+				Thread.Sleep(2000);
 				Assert.NotEqual(token, StoredToken());
+				Assert.InRange(handler.LoginResult.AccessTokenExpiration, DateTime.Now, DateTime.Now.AddSeconds(2));
+
+				// A refresh answered without a new refresh token keeps the old one.
+				handler = LoginWithTokensOfTwoSeconds("1");
+				token = handler.LoginResult.RefreshToken;
+				Thread.Sleep(2000);
+				Assert.Equal(token, handler.LoginResult.RefreshToken);
 			}
 			finally
 			{
+				Environment.SetEnvironmentVariable("TZ", null);
+				TimeZoneInfo.ClearCachedData();
 				StandIns.Stop("oidc");
 				StandIns.Start("oidc");
 			}
+		}
+
+		private static OidcHandler LoginWithTokensOfTwoSeconds(string keepRefreshToken)
+		{
+			StandIns.Stop("oidc");
+			StandIns.Start("oidc", new Dictionary<string, string> { ["OIDC_TOKEN_LIFETIME"] = "2", ["OIDC_KEEP_REFRESH_TOKEN"] = keepRefreshToken });
+			var handler = new OidcHandler();
+			Assert.True(handler.Login().Result);
+			return handler;
 		}
 	}
 }

@@ -6,7 +6,6 @@ using ChipCardApplication.Functionality.Troubleshooting.Tests;
 using ChipCardApplication.Functionality.Util;
 using ChipCardApplication.Resources;
 using Microsoft.Win32;
-using PCSC;
 using Xunit;
 
 namespace ChipCardApplication.Tests
@@ -163,20 +162,16 @@ namespace ChipCardApplication.Tests
 		}
 
 		[Fact]
-		public void SmartCardServiceCheckFailsWithPcscdStopped()
+		public void TroubleshootWithPcscdStoppedReportsTheServiceReaderAndCertificate()
 		{
-			var test = new ServicesTest();
+			StandIns.Configure();
+			var output = "";
 
-			StandIns.Without("pcscd", () =>
-			{
-				test.RunTest();
-				// The certificate check needs the PC/SC service and throws out of a run without it.
-				Assert.Throws<PCSCException>(() => new CertificateTest().RunTest());
-			});
+			StandIns.Without("pcscd", () => output = StandIns.Program("troubleshoot"));
 
-			Assert.Equal(LocalizationController.SmartCardServiceNoRun, test.ErrorMessage);
-			test.RunTest();
-			Assert.False(test.HasIssues);
+			Assert.Contains("5. Smart Card service " + LocalizationController.TestFail + "\n6. Virtual card reader " + LocalizationController.TestFail
+				+ "\n7. Certificate " + LocalizationController.TestFail + "\n" + LocalizationController.SmartCardServiceNoRun, output);
+			Assert.EndsWith(LocalizationController.FoundIssues + "\n", output);
 		}
 	}
 }

@@ -36,13 +36,8 @@ namespace ChipCardApplication
                     break;
                 case "repair":
                     var repairer = new Troubleshooter(Environment.UserName);
-                    // The identifier is asked for only once the token is there, as on a second click
-                    // of the repair button.
-                    for (int pass = 0; pass < 2; pass++)
-                    {
-                        repairer.RunTests();
-                        repairer.RunRepairs();
-                    }
+                    repairer.RunTests();
+                    repairer.RunRepairs();
                     repairer.RunTests();
                     PrintResults(repairer);
                     break;

@@ -11,7 +11,7 @@ namespace System.ServiceProcess
 		Running = 4,
 	}
 
-	public class ServiceController
+	public class ServiceController : IDisposable
 	{
 		private const string SmartCardService = "Smart Card";
 
@@ -28,6 +28,10 @@ namespace System.ServiceProcess
 				SCardReleaseContext(context);
 				return ServiceControllerStatus.Running;
 			}
+		}
+
+		public void Dispose()
+		{
 		}
 
 		[DllImport("libpcsclite.so.1")]

@@ -18,7 +18,7 @@ namespace ChipCardApplication.Functionality
         public static void TurnOnMdLogging()
         {
             // Writing under HKEY_LOCAL_MACHINE needs elevation, otherwise it throws.
-            RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\OpenSC Project\\OpenSC");
+            using RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\OpenSC Project\\OpenSC");
             key.SetValue("MiniDriverDebug", 1);
         }
 

@@ -93,28 +93,36 @@ namespace ChipCardApplication.Functionality
         public static bool HasReaderCardInserted()
         {
             _logger.Debug("Starting HasReaderCardInserted");
-            using var context = _contextFactory.Establish(SCardScope.System);
-            // Retrieve the list of PC/SC reader's that are attached to the system.
-            var readers = context.GetReaders();
-            foreach (var reader in readers)
+            try
             {
-
-                if (IsReaderKnown(reader))
+                using var context = _contextFactory.Establish(SCardScope.System);
+                // Retrieve the list of PC/SC reader's that are attached to the system.
+                var readers = context.GetReaders();
+                foreach (var reader in readers)
                 {
-                    using (SCardReader SC = new SCardReader(context))
-                    {
-                        if (SC.Connect(reader, SCardShareMode.Shared, SCardProtocol.Any) == SCardError.Success)
-                        {
-                            _logger.Debug("Card inserted in reader: " + reader);
-                            return true;
-                        }
-                        else
-                        {
-                            _logger.Debug("No card in reader: " + reader);
-                        }
 
+                    if (IsReaderKnown(reader))
+                    {
+                        using (SCardReader SC = new SCardReader(context))
+                        {
+                            if (SC.Connect(reader, SCardShareMode.Shared, SCardProtocol.Any) == SCardError.Success)
+                            {
+                                _logger.Debug("Card inserted in reader: " + reader);
+                                return true;
+                            }
+                            else
+                            {
+                                _logger.Debug("No card in reader: " + reader);
+                            }
+
+                        }
                     }
                 }
+            }
+            catch (PCSCException e)
+            {
+                // Without the PC/SC service no card can be seen.
+                _logger.Error("Failed to establish context [" + e.Message + "]");
             }
             return false;
         }

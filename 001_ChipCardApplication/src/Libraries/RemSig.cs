@@ -43,7 +43,7 @@ namespace ChipCardApplication.Libraries
         /// </summary>
         public struct RemsigData
         {
-            public string data;
+            public IntPtr data;
             public int length;
 
             public override string ToString()

@@ -63,9 +63,10 @@ namespace ChipCardApplication.Functionality.Authentication
 			try
 			{
 				_logger.Debug("Checking for stored credentials.");
-				// A stored refresh token skips the browser; the listener is then never started.
+				// A stored refresh token that the server still accepts skips the browser; the listener
+				// is then never started. A refused one falls back to the browser.
 				string refreshTokenCredential = TryGetCredentialFromStore();
-				if (string.IsNullOrEmpty(refreshTokenCredential))
+				if (string.IsNullOrEmpty(refreshTokenCredential) || !await RefreshWithToken(refreshTokenCredential))
 				{
 					_logger.Debug("Stored credentials not found, starting authentification process.");
 					// The prefix must equal RedirectUri exactly, trailing slash included, or the
@@ -87,11 +88,8 @@ namespace ChipCardApplication.Functionality.Authentication
 				else
 				{
 					_logger.Debug($"Succesfully retrieved stored credentials.");
-					await RefreshWithToken(refreshTokenCredential);
 				}
 
-				// After RefreshWithToken fails, LoginResult may still be null here, so this throws
-				// and the catch reports the error.
 				if (LoginResult.IsError)
 				{
 					_logger.Error($"Authentification process failed with message [{LoginResult.Error}]");
@@ -103,9 +101,8 @@ namespace ChipCardApplication.Functionality.Authentication
 				{
 					_userinfoResult = await _oidcClient.GetUserInfoAsync(LoginResult.AccessToken);
 					
-					// Takes whichever of "sub" or "email" comes first in claim order; throws if
-					// neither is present.
-					Email = _userinfoResult.Claims.Where(x => x.Type.Equals("sub") || x.Type.Equals("email")).First().Value;
+					// Takes "email", else "sub"; throws if neither is present.
+					Email = _userinfoResult.Claims.Where(x => x.Type.Equals("sub") || x.Type.Equals("email")).OrderByDescending(x => x.Type.Equals("email")).First().Value;
 					// Runs after Email is set, because Email is stored as the credential's user
 					// name.
 					StoreRefreshTokenInCredManager();
@@ -153,7 +150,8 @@ namespace ChipCardApplication.Functionality.Authentication
 			}
 
 			LoginResult.AccessToken = result.AccessToken;
-			LoginResult.RefreshToken = result.RefreshToken;
+			// Keeps the old refresh token when the server does not issue a new one.
+			LoginResult.RefreshToken = result.RefreshToken ?? LoginResult.RefreshToken;
 			LoginResult.AccessTokenExpiration = DateTime.Now.AddSeconds(result.ExpiresIn);
 			StoreRefreshTokenInCredManager();
 			_logger.Debug("Successfuly refreshed token");

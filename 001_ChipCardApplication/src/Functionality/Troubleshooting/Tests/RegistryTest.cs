@@ -52,8 +52,9 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
             if (HasIssues)
             {
                 _logger.Debug("Repairing registry issues");
-                RegistryKey _rkRemSigBase = Registry.CurrentUser.CreateSubKey("Software\\RemSig");
-                if (_registryIssues.identifierMissing)
+                using RegistryKey _rkRemSigBase = Registry.CurrentUser.CreateSubKey("Software\\RemSig");
+                // A missing SecretToken reports only remSigMissing, so the identifier is looked up.
+                if (_registryIssues.identifierMissing || _registryIssues.remSigMissing && !RegistryUtil.ExistsRemSigRegistryValue("PersonIdentifier"))
                 {
                     // A cancelled input box returns an empty string, which is stored as is.
                     string id = Interaction.InputBox("Insert your identifier", "RemSig");

@@ -45,6 +45,7 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
         {
             _logger.Debug("Testing remsig api");
             ErrorMessage = "";
+            Certificate = null;
             try
             {
                 var endpoint = RegistryUtil.GetRemsigRegistryValue("RemSigEndpoint");
@@ -79,8 +80,8 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
         }
 
         /// <summary>
-        /// Context and certificate are freed only on the success path; the early returns skip the
-        /// free calls.
+        /// The context is freed on every path once it is initialized, the certificate once it is
+        /// fetched.
         /// </summary>
         private RemsigTestResults TestRemsig(string endpoint, string name, string seed)
         {
@@ -94,14 +95,22 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
             if (RemSig.remsig_get_default_certificate(context, endpoint, name, seed, ref cert) != 0)
             {
                 _logger.Error("Failed to get default certificate for endpoint:" + endpoint + " name:" + name);
+                RemSig.remsig_free_context(context);
                 return new RemsigTestResults { Result = RemsigTestResult.CertificateFail };
             }
 
             // The certificate bytes are copied into managed memory before the native buffer is
             // freed.
-            var certificate = ExtractCertificate(cert);
-            RemSig.remsig_free_cert_content(context, ref cert);
-            RemSig.remsig_free_context(context);
+            X509Certificate2 certificate;
+            try
+            {
+                certificate = ExtractCertificate(cert);
+            }
+            finally
+            {
+                RemSig.remsig_free_cert_content(context, ref cert);
+                RemSig.remsig_free_context(context);
+            }
 
             return new RemsigTestResults { Result = RemsigTestResult.Success, Certificate = certificate };
         }
