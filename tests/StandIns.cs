@@ -44,7 +44,7 @@ namespace ChipCardApplication.Tests
 		/// </summary>
 		public static string Program(string command)
 		{
-			return Run("mono", "ChipCardApplication.exe " + command, Path.Combine(Root, "001_ChipCardApplication/bin/Debug/net48"));
+			return Run("mono", "ChipCardApplication.exe " + command, Path.Combine(Root, "ChipCardApplication/bin/Debug/net48"));
 		}
 
 		public static void Start(string piece, IDictionary<string, string> environment = null)
