@@ -7,12 +7,12 @@ namespace ChipCardApplication.Functionality
     {
         public static bool IsMdLoggingOn()
         {
-            object temp = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\OpenSC Project\\OpenSC",
+            object value = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\OpenSC Project\\OpenSC",
                 "MiniDriverDebug", false);
 
             // Only a DWORD of 1 counts as on; a missing key yields the default false, and a
             // missing value yields null.
-            return temp != null && !temp.Equals(false) && temp.Equals(1);
+            return value != null && !value.Equals(false) && value.Equals(1);
         }
 
         public static void TurnOnMdLogging()

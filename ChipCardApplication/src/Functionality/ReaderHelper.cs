@@ -71,8 +71,8 @@ namespace ChipCardApplication.Functionality
                         int port = result[0] + (result[1] << 8) + (result[2] << 16) + (result[3] << 24);
                         result = scardReader.GetAttrib(_eventPortAttribute);
                         if (result is null || result.Length != 4) continue;
-                        int event_port = result[0] + (result[1] << 8) + (result[2] << 16) + (result[3] << 24);
-                        return new ConnectionInfo(port, event_port);
+                        int eventPort = result[0] + (result[1] << 8) + (result[2] << 16) + (result[3] << 24);
+                        return new ConnectionInfo(port, eventPort);
                     }
                     catch (Exception ex)
                     {
@@ -103,9 +103,9 @@ namespace ChipCardApplication.Functionality
 
                     if (IsReaderKnown(reader))
                     {
-                        using (SCardReader SC = new SCardReader(context))
+                        using (SCardReader cardReader = new SCardReader(context))
                         {
-                            if (SC.Connect(reader, SCardShareMode.Shared, SCardProtocol.Any) == SCardError.Success)
+                            if (cardReader.Connect(reader, SCardShareMode.Shared, SCardProtocol.Any) == SCardError.Success)
                             {
                                 _logger.Debug("Card inserted in reader: " + reader);
                                 return true;

@@ -52,17 +52,17 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
             if (HasIssues)
             {
                 _logger.Debug("Repairing registry issues");
-                using RegistryKey _rkRemSigBase = Registry.CurrentUser.CreateSubKey("Software\\RemSig");
+                using RegistryKey remSigKey = Registry.CurrentUser.CreateSubKey("Software\\RemSig");
                 // A missing SecretToken reports only remSigMissing, so the identifier is looked up.
                 if (_registryIssues.identifierMissing || _registryIssues.remSigMissing && !RegistryUtil.ExistsRemSigRegistryValue("PersonIdentifier"))
                 {
                     // A cancelled input box returns an empty string, which is stored as is.
                     string id = Interaction.InputBox("Insert your identifier", "RemSig");
-                    _rkRemSigBase.SetValue("PersonIdentifier", id);
+                    remSigKey.SetValue("PersonIdentifier", id);
                     _username = id;
                 }
-                _rkRemSigBase.SetValue("RemSigEndpoint", AppSettings.RemSigEndpoint);
-                _rkRemSigBase.SetValue("SecretToken", AppSettings.RemSigSecretToken);
+                remSigKey.SetValue("RemSigEndpoint", AppSettings.RemSigEndpoint);
+                remSigKey.SetValue("SecretToken", AppSettings.RemSigSecretToken);
                 _logger.Debug("Finished fixing registry issues");
             }
         }

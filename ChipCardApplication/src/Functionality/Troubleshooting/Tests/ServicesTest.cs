@@ -31,13 +31,13 @@ namespace ChipCardApplication.Functionality.Troubleshooting.Tests
             _logger.Debug("Running Services test");
             // "Smart Card" is the display name of the Windows smart card service; Status throws if
             // no such service exists, which counts as not running.
-            using ServiceController _processServices = new ServiceController("Smart Card");
-            if (_processServices != null)
+            using ServiceController smartCardService = new ServiceController("Smart Card");
+            if (smartCardService != null)
             {
                 try
                 {
                     // Any state other than Running, including StartPending, counts as an issue.
-                    HasIssues = _processServices.Status != ServiceControllerStatus.Running;
+                    HasIssues = smartCardService.Status != ServiceControllerStatus.Running;
                 }
                 catch (InvalidOperationException e)
                 {
