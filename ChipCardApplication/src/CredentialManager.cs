@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Security;
 using static ChipCardApplication.Libraries.Credentials;
 using NLog;
-using Microsoft.VisualBasic;
 
 /// <summary>
 /// Stores and reads generic entries in the Windows credential store through CredWrite, CredRead and

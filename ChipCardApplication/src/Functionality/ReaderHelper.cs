@@ -2,7 +2,6 @@ using NLog;
 using PCSC;
 using System;
 using System.Linq;
-using System.Text;
 
 namespace ChipCardApplication.Functionality
 {
@@ -28,8 +27,8 @@ namespace ChipCardApplication.Functionality
         /// Vendor-specific PC/SC attribute ids, each expected to return a 4-byte little-endian
         /// integer.
         /// </summary>
-        private const nint _portAttribute = (nint)0x7A00C;
-        private const nint _eventPortAttribute = (nint)0x7A00D;
+        private const nint _portAttribute = 0x7A00C;
+        private const nint _eventPortAttribute = 0x7A00D;
         /**
          * Retrieves the reader's port information via PCSC attributes.
          * Only works if any reader is connected to system
@@ -57,7 +56,6 @@ namespace ChipCardApplication.Functionality
                       // Connect to a reader 
                         using var scardReader = context.ConnectReader(readerName: reader, shareMode: SCardShareMode.Direct, protocol: SCardProtocol.Unset);
                         var result = scardReader.GetAttrib((nint)SCardAttribute.VendorName);
-                        string vendorName = Encoding.ASCII.GetString(result);
                         // Only readers with a known name prefix are asked for ports; others are
                         // skipped after the vendor read.
                         if (!IsReaderKnown(reader)) continue;

@@ -202,7 +202,7 @@ namespace ChipCardApplication.Functionality.Authentication
 		{
 			try
 			{
-				var result = CredentialManager.GetCredential(_REFRESHTOKENSTORE).Item2;
+				var result = CredentialManager.GetCredential(_REFRESHTOKENSTORE).Password;
 				// Strips the store name when the stored value ends with it.
 				if (result.EndsWith(_REFRESHTOKENSTORE))
 				{
@@ -236,7 +236,7 @@ namespace ChipCardApplication.Functionality.Authentication
 		/// </summary>
 		private static async void GenerateHttpResponse(HttpListenerResponse response)
 		{
-			string responseString = String.Format("<html><body>You can exit this window now.</body></html>");
+			string responseString = "<html><body>You can exit this window now.</body></html>";
 
 			var buffer = System.Text.Encoding.UTF8.GetBytes(responseString);
 			response.ContentLength64 = buffer.Length;

@@ -1,4 +1,3 @@
-using ChipCardApplication.Functionality.Troubleshooting.Tests;
 using NLog;
 using System;
 using System.Diagnostics;

@@ -5,7 +5,7 @@ using NLog;
 
 namespace ChipCardApplication.Functionality.Troubleshooting.Tests
 {
-    internal partial class MiniDriverTest : ITest
+    internal class MiniDriverTest : ITest
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         public string ResultMessage { get; private set; }
